@@ -1,0 +1,7 @@
+namespace DoohPlaybackService.Communication.Rest.AdServing.Models;
+
+public enum SpotPlaybackResult
+{
+    Successful,
+    Failed
+}

@@ -1,0 +1,6 @@
+namespace DoohPlaybackService.Interfaces.BusinessLogic;
+
+public interface IAirTimeService
+{
+    bool CheckIfAirTimeIsAvailable();
+}

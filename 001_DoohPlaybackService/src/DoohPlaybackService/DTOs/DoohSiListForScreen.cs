@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace DoohPlaybackService.DTOs;
+
+public class DoohSiListForScreen
+{
+    public List<DoohSpotInstance>? SiList { get; set; }
+
+    public int ScreenNr { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace DoohPlaybackService.DTOs.FillUp
+{
+    public class SiWithIntervalFraction
+    {
+        public DoohSpotInstance Si { get; set; }
+        
+        public double IntervalFraction { get; set; }
+    }
+}

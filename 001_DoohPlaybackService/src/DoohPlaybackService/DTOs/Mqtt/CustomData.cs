@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace DoohPlaybackService.DTOs.Mqtt
+{
+    public class CustomData
+    {
+        public bool IsDoohFillUp { get; set; }
+        public List<CustomDataRecommendation> Recommendations { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace DoohPlaybackService.DTOs;
+
+public class OperationTimeForScreen
+{
+    public OperationTime? OperationTime { get; set; }
+
+    public int ScreenNr { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace DoohPlaybackService.DTOs;
+
+public class PlayerLiveTagValue
+{
+    public string? Value { get; set; }
+}

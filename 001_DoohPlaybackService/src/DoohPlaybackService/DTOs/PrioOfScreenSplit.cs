@@ -1,0 +1,8 @@
+using DoohPlaybackService.DTOs.BaseClasses;
+
+namespace DoohPlaybackService.DTOs;
+
+public class PrioOfScreenSplit : ObjectInScreenSplit
+{
+    public int Prio { get; set; }
+}

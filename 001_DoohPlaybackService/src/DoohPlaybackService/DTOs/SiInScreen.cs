@@ -1,0 +1,8 @@
+namespace DoohPlaybackService.DTOs;
+
+public class SiInScreen
+{
+    public SpotInstance? Si { get; set; }
+
+    public int ScreenNr { get; set; }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace DoohPlaybackService.DTOs.Udc.V1;
+
+public class UdcPsBlock
+{
+    public int Id { get; set; }
+    public List<CategoryGroup>? CategoryGroups { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace DoohPlaybackService.Interfaces.Services;
+
+public interface IProcessService 
+{
+    void TerminateOtherProcesses();
+}
