@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Xml;
+using SpotInstance = DoohPlaybackService.DTOs.SpotInstance;
 
 namespace DoohPlaybackService.Utilities
 {

@@ -3,7 +3,6 @@ using DoohPlaybackService.Interfaces.Communication.Mqtt;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MQTTnet;
-using MQTTnet.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +21,7 @@ public class MqttClientWrapper : IMqttClientWrapper
 
     private MqttClientOptions options;
 
-    public MqttClientWrapper(IOptionsMonitor<Config> config, ILogger<MqttClientWrapper> logger, MqttFactory mqttFactory)
+    public MqttClientWrapper(IOptionsMonitor<Config> config, ILogger<MqttClientWrapper> logger, MqttClientFactory mqttFactory)
     {
         this.config = config.CurrentValue.DoohPlaybackService;
         this.logger = logger;
@@ -169,7 +168,7 @@ public class MqttClientWrapper : IMqttClientWrapper
                 return;
             }
 
-            var message = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment);
+            var message = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
             if (string.IsNullOrEmpty(message))
             {

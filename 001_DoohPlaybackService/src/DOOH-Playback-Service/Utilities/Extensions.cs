@@ -8,7 +8,7 @@ namespace DoohPlaybackService.Utilities;
 public static class Extensions
 {
     // create deep copy of an object
-    public static T DeepCopy<T>(this object obj)
+    public static T DeepCopy<T>(this T obj)
     {
         var serialized = JsonConvert.SerializeObject(obj);
         return JsonConvert.DeserializeObject<T>(serialized);

@@ -105,7 +105,7 @@ namespace DoohPlaybackService.Extensions
             return spotInstance;
         }
 
-        public static SpotInstanceCalculationResult ToSpotInstanceCalculationResult(this DTOs.SpotInstance spotInstance, bool isFillUp)
+        public static SpotInstanceCalculationResult ToSpotInstanceCalculationResult(this DTOs.SpotInstance spotInstance, bool isFillUp = false)
         {
             if (spotInstance != null)
             {

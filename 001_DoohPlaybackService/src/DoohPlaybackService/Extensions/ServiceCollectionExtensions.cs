@@ -41,7 +41,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IPlaybackValidation, PlaybackValidation>();
         services.AddSingleton<IMqttTopics, MqttTopics>();
         services.AddSingleton<IMqttClientWrapper, MqttClientWrapper>();
-        services.AddSingleton<MqttFactory>();
+        services.AddSingleton<MqttClientFactory>();
         services.AddSingleton<IPlayerClientCache, PlayerClientCache>();
         services.AddSingleton<IPlayerClient, PlayerClient>();
 
@@ -51,6 +51,8 @@ public static class ServiceCollectionExtensions
 
         services.AddSingleton<IDecisionEngine, DecisionEngine>();
         services.AddSingleton<ISpotCalculator, SpotCalculator>();
+        services.AddSingleton<IProcessService, ProcessService>();
+        services.AddHostedService<DuplicateInstanceDetectionService>();
 
         return services
             .Configure<Config>(configuration) // Config will be bound to the global configuration instance. Every time the global configuration changes, the config will get updated with the latest values. It's also made available for injection as IOptionsMonitor<Config>.

@@ -99,7 +99,7 @@ namespace DoohPlaybackService.Extensions
             return playTimesLeftToday;
         }
 
-        public static SpotInstanceCalculationResult ToSpotInstanceCalculationResult(this DoohSpotInstance spotInstance, bool isFillUp)
+        public static SpotInstanceCalculationResult ToSpotInstanceCalculationResult(this DoohSpotInstance spotInstance, bool isFillUp = false)
         {
             if (spotInstance == null)
             {

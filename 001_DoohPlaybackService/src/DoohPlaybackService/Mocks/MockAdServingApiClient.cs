@@ -34,7 +34,7 @@ public class MockAdServingApiClient : IAdServingApiClient
 
         logger.LogInformation("LastSpotReturn: {LastSpotReturn}.", lastSpotReturn);
 
-        var linkedCt = Extensions.CreateLinkedTokenWithTimeout(ct, config.Dooh.SspApiTimeoutMs);
+        var linkedCt = ct.CreateLinkedTokenWithTimeout(config.Dooh.SspApiTimeoutMs);
 
         await Task.Delay(config.Mock.AdServingApiTestMockDelayMs, linkedCt);
 

@@ -1,7 +1,6 @@
 using DoohPlaybackService.DTOs;
 using DoohPlaybackService.Enums;
 using DoohPlaybackService.Interfaces.BusinessLogic;
-using DoohPlaybackService.Interfaces.Infrastructure;
 using DoohPlaybackService.Interfaces.Utilities;
 using System;
 

@@ -53,7 +53,7 @@ namespace DoohPlaybackService.DTOs.AdServing
                 : new ReportSpotEndedRequest
                 {
                     PlaybackResult =
-                        playbackSuccessful ? SpotPlaybackResult.Success : SpotPlaybackResult.Failure,
+                        playbackSuccessful ? SpotPlaybackResult.Played : SpotPlaybackResult.NotPlayed,
                     Spot = spot.ToAdServingApiSpot()
                 };
         }

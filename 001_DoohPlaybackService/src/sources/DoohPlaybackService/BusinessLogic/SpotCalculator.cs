@@ -976,8 +976,8 @@ namespace DoohPlaybackService.BusinessLogic
 
                     var catCheckResult = CategoryCheck.CheckCategoryGroups(
                         si: udcSi,
-                        playerCategory: playerLocations,
-                        screenCat: screenCatIds,
+                        playerLocations: playerLocations,
+                        screenCategories: screenCatIds,
                         psBlock: psBlock);
 
                     if (!catCheckResult)

@@ -4,7 +4,7 @@ namespace DoohPlaybackService.Interfaces.BusinessLogic;
 
 public interface IDecisionEngine
 {
-    (DoohSpotInstance determinedSpotInstance, List<DoohSpotInstance> liveTagSpotInstances) CalculateNextSpot(List<DoohSiListForScreen> queue,
+    (DoohSpotInstance? NextSpot, List<DoohSpotInstance> NextPossibleSpots) CalculateNextSpot(List<DoohSiListForScreen> queue,
         List<DoohSpotInstance> spotInstances, int screenNr, int splitNr, List<SiPlaybackInScreenSplit> siLastPlaybackList, List<LiveTag> activePlayerLiveTags,
         List<string> siIdsToIgnoreAtLiveTagTimeoutCheck, int currentSiId);
 }

@@ -5,8 +5,8 @@ namespace DoohPlaybackService.DTOs.Mqtt
     public class SpotStarted
     {
         public SpotInstance? Spot { get; set; }
-        public int SpotInstanceID => Spot?.SpotInstanceID ?? 0;
-        public int SpotID => Spot?.SpotID ?? 0;
+        public int SpotInstanceID => Convert.ToInt32(Spot?.SpotInstanceID);
+        public int SpotID => Convert.ToInt32(Spot?.SpotID);
         public DateTime StartingTime { get; set; }
 
         public static SpotStarted? FromMqttSpotStartedPayload(string payload)

@@ -1,0 +1,5 @@
+namespace DoohPlaybackService.Communication.Rest.AdServing.Models;
+
+public interface ISpotRequest
+{
+}

@@ -1,0 +1,6 @@
+namespace DoohPlaybackService.Interfaces.Communication.Rest;
+
+public interface IReportingServerClient
+{
+    Task SendPlaytimesReportAsync(string document, CancellationToken ct);
+}

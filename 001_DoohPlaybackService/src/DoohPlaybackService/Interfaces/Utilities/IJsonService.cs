@@ -1,0 +1,6 @@
+namespace DoohPlaybackService.Interfaces.Utilities;
+
+public interface IJsonService
+{
+    T? Deserialize<T>(string json);
+}

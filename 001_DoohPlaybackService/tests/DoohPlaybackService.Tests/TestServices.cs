@@ -1,0 +1,53 @@
+using DoohPlaybackService.Extensions;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DoohPlaybackService.Tests;
+
+/// <summary>
+///     The program's own DI (AddServices + AddPlaytimesDb) on a temporary folder and SQLite file.
+/// </summary>
+internal sealed class TestServices : IDisposable
+{
+    public TestServices(Dictionary<string, string?>? settings = null)
+    {
+        Folder = Directory.CreateTempSubdirectory("dooh-tests-").FullName;
+        var values = new Dictionary<string, string?>
+        {
+            ["DoohPlaybackService:ConnectionString"] = $"Data Source={Path.Combine(Folder, "DoohPlaytimes.db")}",
+            ["DoohPlaybackService:HolidaysFilePath"] = Path.Combine(Folder, "playtimes", "holidays.json"),
+        };
+        foreach (var (key, value) in settings ?? new())
+        {
+            values[key] = value;
+        }
+
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
+        var services = new ServiceCollection().AddLogging();
+        services.AddServices(configuration);
+        services.AddPlaytimesDb(configuration);
+        services.PostConfigure<Config>(c => c.DoohPlaybackService.DataDir = new DirectoryInfo(Folder));
+        Provider = services.BuildServiceProvider();
+    }
+
+    public string Folder { get; }
+
+    public ServiceProvider Provider { get; }
+
+    public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    public void WriteFile(string relativePath, string content)
+    {
+        var path = Path.Combine(Folder, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, content);
+    }
+
+    public void Dispose()
+    {
+        Provider.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(Folder, true);
+    }
+}
