@@ -2,6 +2,7 @@ using DoohPlaybackService.Extensions;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace DoohPlaybackService.Tests;
 
@@ -17,6 +18,8 @@ internal sealed class TestServices : IDisposable
         {
             ["DoohPlaybackService:ConnectionString"] = $"Data Source={Path.Combine(Folder, "DoohPlaytimes.db")}",
             ["DoohPlaybackService:HolidaysFilePath"] = Path.Combine(Folder, "playtimes", "holidays.json"),
+            ["DoohPlaybackService:PlayerHost"] = "127.0.0.1",
+            ["DoohPlaybackService:UseLocalUdcFile"] = "false",
         };
         foreach (var (key, value) in settings ?? new())
         {
@@ -24,7 +27,7 @@ internal sealed class TestServices : IDisposable
         }
 
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
-        var services = new ServiceCollection().AddLogging();
+        var services = new ServiceCollection().AddLogging(x => x.AddProvider(Log).SetMinimumLevel(LogLevel.Debug));
         services.AddServices(configuration);
         services.AddPlaytimesDb(configuration);
         services.PostConfigure<Config>(c => c.DoohPlaybackService.DataDir = new DirectoryInfo(Folder));
@@ -32,6 +35,8 @@ internal sealed class TestServices : IDisposable
     }
 
     public string Folder { get; }
+
+    public LogLines Log { get; } = new();
 
     public ServiceProvider Provider { get; }
 
