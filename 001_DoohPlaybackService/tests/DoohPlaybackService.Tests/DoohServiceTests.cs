@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using DoohPlaybackService.Interfaces.BusinessLogic.Torrivia;
 using DoohPlaybackService.Interfaces.Services;
 using DoohPlaybackService.Models;
@@ -85,7 +84,7 @@ public class DoohServiceTests
         Assert.Contains($"\"relevantPersonsGuid\":\"{relevant}\"", plannedLiveTagSpot);
 
         var snapshots = run.Services.Get<ITorriviaHandler>().LiveTagsSnapshots;
-        Running.Until(() => !snapshots.ContainsKey(old));
+        TestServices.Until(() => !snapshots.ContainsKey(old));
         Assert.True(snapshots.ContainsKey(relevant));
     }
 
@@ -95,13 +94,13 @@ public class DoohServiceTests
         using var run = new Running();
         var start = DateTime.Now.AddMinutes(-1);
 
-        Running.Until(() =>
+        TestServices.Until(() =>
         {
             run.Broker.Publish("gf/player/event/screen/1/split/1/spotEnd", SpotEnd(2002, start, fillUp: false));
             return run.Playtimes().Count == 1;
         });
         run.Broker.Publish("gf/player/event/screen/1/split/1/spotEnd", SpotEnd(2002, start.AddSeconds(20), fillUp: true));
-        Running.Until(() => run.Playtimes().Count == 2);
+        TestServices.Until(() => run.Playtimes().Count == 2);
 
         var playtimes = run.Playtimes().OrderBy(x => x.StartingTime).ToList();
         Assert.Equal((1, 100, 0), (playtimes[0].AcutalPlaytimes, playtimes[0].TargetPlaytimes, playtimes[0].FillUpPlaytimes));
@@ -113,7 +112,7 @@ public class DoohServiceTests
     {
         using var run = new Running();
 
-        Running.Until(() =>
+        TestServices.Until(() =>
         {
             run.Broker.Publish("gf/player/response/screen/1/split/1/plannedSpots", "{\"statusCode\":400,\"errorMessage\":\"unknown spot\"}");
             run.Broker.Publish("gf/player/state/screen/1/split/1/plannedSpots", "{\"data\":{\"spots\":[]}}");
@@ -166,16 +165,6 @@ public class DoohServiceTests
 
         public TestServices Services { get; }
 
-        public static void Until(Func<bool> condition)
-        {
-            var stopwatch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(stopwatch.ElapsedMilliseconds < 15000, "Condition not met in time.");
-                Thread.Sleep(100);
-            }
-        }
-
         /// <summary>
         ///     Sends spotToBePlayed and spotStart until a planned spot (that matches) is published.
         /// </summary>
@@ -184,7 +173,7 @@ public class DoohServiceTests
         {
             Broker.Messages.Clear();
             (string, string) planned = default;
-            Until(() =>
+            TestServices.Until(() =>
             {
                 Broker.Publish(toBePlayedTopic, PlayerFiles.SpotEvent(1002));
                 Broker.Publish(startTopic, PlayerFiles.SpotEvent(1001));
@@ -202,7 +191,7 @@ public class DoohServiceTests
         {
             var guid = Guid.NewGuid();
             var snapshots = Services.Get<ITorriviaHandler>().LiveTagsSnapshots;
-            Until(() =>
+            TestServices.Until(() =>
             {
                 Broker.Publish("gf/torrivia/liveTagSnapshots",
                     $"{{\"timeStamp\":\"{timeStamp:yyyy-MM-ddTHH:mm:ss}\",\"guid\":\"{guid}\",\"liveTags\":[{{\"name\":\"ADV_SEGMENTS\",\"values\":[\"sports\"]}}]}}");

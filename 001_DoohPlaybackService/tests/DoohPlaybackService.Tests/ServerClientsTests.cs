@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using DoohPlaybackService.DTOs;
 using DoohPlaybackService.Interfaces.BusinessLogic;
@@ -37,16 +36,6 @@ public class ServerClientsTests
         return new TestServices(values);
     }
 
-    private static void Until(Func<bool> condition)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(stopwatch.ElapsedMilliseconds < 15000, "Condition not met in time.");
-            Thread.Sleep(100);
-        }
-    }
-
     [Fact]
     public void PlaytimesReachTheServerAsOneDocumentAndAreMarkedSentOnlyWhenAccepted()
     {
@@ -68,11 +57,11 @@ public class ServerClientsTests
         var reporting = services.Provider.GetServices<IHostedService>().OfType<PlaytimesReportingBackgroundService>().Single();
         reporting.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
 
-        Until(() => server.Requests.Count >= 2);
+        TestServices.Until(() => server.Requests.Count >= 2);
         Assert.False(SentToServer(services));
 
         status = 200;
-        Until(() => SentToServer(services));
+        TestServices.Until(() => SentToServer(services));
 
         var (method, path, body) = server.Requests.Last();
         Assert.Equal(("POST", "/gv2/webservices/GenericReporting/6f1c1b9e-8a57-4a5c-9a51-0c1f7f2a1e11"), (method, path));

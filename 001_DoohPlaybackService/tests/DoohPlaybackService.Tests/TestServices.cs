@@ -42,6 +42,16 @@ internal sealed class TestServices : IDisposable
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
 
+    public static void Until(Func<bool> condition)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(stopwatch.ElapsedMilliseconds < 15000, "Condition not met in time.");
+            Thread.Sleep(100);
+        }
+    }
+
     public void WriteFile(string relativePath, string content)
     {
         var path = Path.Combine(Folder, relativePath);
