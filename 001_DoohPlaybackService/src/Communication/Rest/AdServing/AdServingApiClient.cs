@@ -56,11 +56,7 @@ public class AdServingApiClient : IAdServingApiClient
             .AddApiVersion(config.DoohPlaybackService.AdServingApiVersion);
 
     private RestClient CreateClient()
-        => new(new RestClientOptions(tools.GetApiServingServerHostUriBuilder().Uri)
-        {
-            Proxy = tools.GetProxy(),
-            RemoteCertificateValidationCallback = config.Common.IgnoreSslErrors ? (_, _, _, _) => true : null
-        });
+        => new(tools.GetApiServingServerHostUriBuilder().CreateServerClientOptions(tools.GetProxy(), config.Common.IgnoreSslErrors));
 
     private CancellationToken WithTimeout(CancellationToken ct) => ct.CreateLinkedTokenWithTimeout(config.Dooh.SspApiTimeoutMs);
 

@@ -19,12 +19,8 @@ public class ReportingServerClient : IReportingServerClient
 
     public async Task SendPlaytimesReportAsync(string document, CancellationToken ct)
     {
-        var options = new RestClientOptions(tools.GetServerHostUriBuilder(config.DoohPlaybackService.ReportingServerPort).Uri)
-        {
-            Proxy = tools.GetProxy(),
-            RemoteCertificateValidationCallback = config.Common.IgnoreSslErrors ? (_, _, _, _) => true : null
-        };
-        using var client = new RestClient(options);
+        using var client = new RestClient(tools.GetServerHostUriBuilder(config.DoohPlaybackService.ReportingServerPort)
+            .CreateServerClientOptions(tools.GetProxy(), config.Common.IgnoreSslErrors));
 
         var request = new RestRequest($"gv2/webservices/GenericReporting/{config.DoohPlaybackService.ServerReportingGuid}")
             .AddStringBody(document, DataFormat.Json);

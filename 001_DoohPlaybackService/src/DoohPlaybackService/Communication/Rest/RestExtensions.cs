@@ -64,6 +64,16 @@ namespace DoohPlaybackService.Communication.Rest
             return response.Content;
         }
 
+        /// <summary>
+        ///     options of a client of the central server: the configured proxy, SSL errors ignored if configured
+        /// </summary>
+        public static RestClientOptions CreateServerClientOptions(this UriBuilder baseUri, IWebProxy proxy, bool ignoreSslErrors)
+            => new(baseUri.Uri)
+            {
+                Proxy = proxy,
+                RemoteCertificateValidationCallback = ignoreSslErrors ? (_, _, _, _) => true : null
+            };
+
         public static RestRequest SetHeaderJsonContentType(this RestRequest request)
         {
             request.AddHeader("Content-Type", "application/json; charset=utf-8");
