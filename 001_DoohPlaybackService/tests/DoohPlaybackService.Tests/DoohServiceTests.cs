@@ -145,12 +145,7 @@ public class DoohServiceTests
                 ["DoohPlaybackService:MqttReconnectionIntervalSec"] = "1",
                 ["DoohPlaybackService:LiveTagsThrottlingMs"] = "50",
             };
-            foreach (var (key, value) in settings ?? new())
-            {
-                values[key] = value;
-            }
-
-            Services = new TestServices(values);
+            Services = new TestServices(values, settings);
             PlayerFiles.Write(Services);
             using (var scope = Services.Provider.CreateScope())
             {

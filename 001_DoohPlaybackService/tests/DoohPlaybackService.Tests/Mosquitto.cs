@@ -60,19 +60,9 @@ internal sealed class Mosquitto : IDisposable
 
     public (string Topic, string Payload) WaitFor(Func<(string Topic, string Payload), bool> match, int timeoutMs = 10000)
     {
-        var stopwatch = Stopwatch.StartNew();
-        while (stopwatch.ElapsedMilliseconds < timeoutMs)
-        {
-            var found = Messages.FirstOrDefault(match);
-            if (found.Topic != null)
-            {
-                return found;
-            }
-
-            Thread.Sleep(50);
-        }
-
-        throw new TimeoutException("No matching MQTT message arrived.");
+        (string Topic, string Payload) found = default;
+        TestServices.Until(() => (found = Messages.FirstOrDefault(match)) != default, timeoutMs);
+        return found;
     }
 
     private IMqttClient Connect()

@@ -28,12 +28,7 @@ public class ServerClientsTests
             ["Dooh:EnableSsp"] = "true",
             ["Dooh:SendDoohPlaytimesReportIntervalSeconds"] = "1",
         };
-        foreach (var (key, value) in settings ?? new())
-        {
-            values[key] = value;
-        }
-
-        return new TestServices(values);
+        return new TestServices(values, settings);
     }
 
     [Fact]

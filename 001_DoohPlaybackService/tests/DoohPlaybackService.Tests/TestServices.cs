@@ -11,7 +11,7 @@ namespace DoohPlaybackService.Tests;
 /// </summary>
 internal sealed class TestServices : IDisposable
 {
-    public TestServices(Dictionary<string, string?>? settings = null)
+    public TestServices(Dictionary<string, string?>? settings = null, Dictionary<string, string?>? overrides = null)
     {
         Folder = Directory.CreateTempSubdirectory("dooh-tests-").FullName;
         var values = new Dictionary<string, string?>
@@ -21,7 +21,7 @@ internal sealed class TestServices : IDisposable
             ["DoohPlaybackService:PlayerHost"] = "127.0.0.1",
             ["DoohPlaybackService:UseLocalUdcFile"] = "false",
         };
-        foreach (var (key, value) in settings ?? new())
+        foreach (var (key, value) in (settings ?? new()).Concat(overrides ?? new()))
         {
             values[key] = value;
         }
@@ -42,12 +42,12 @@ internal sealed class TestServices : IDisposable
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
 
-    public static void Until(Func<bool> condition)
+    public static void Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         while (!condition())
         {
-            Assert.True(stopwatch.ElapsedMilliseconds < 15000, "Condition not met in time.");
+            Assert.True(stopwatch.ElapsedMilliseconds < timeoutMs, "Condition not met in time.");
             Thread.Sleep(100);
         }
     }
