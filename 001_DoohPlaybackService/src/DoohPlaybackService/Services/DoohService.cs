@@ -188,7 +188,7 @@ public class DoohService : BackgroundService
         {
             var siIdToBePlayed = siIdsToBePlayed.FirstOrDefault(x => x.ScreenNr == screenNr && x.SplitNr == splitNr)?.SiId ?? 0;
             var nextSpot = spotCalculator.GetNextSpot(screenNr, splitNr, currentSiId, siIdToBePlayed, siLastPlaybackList, activePlayerLiveTags);
-            var publishTopic = GetSubscription(message.Topic)?.PublishTopic ?? tools.GetPlannedSpotsPublishTopic(screenNr, splitNr);
+            var publishTopic = GetSubscription(message.Topic).PublishTopic;
 
             PublishPlannedSpot(publishTopic, nextSpot);
             tools.UpdateOrCreateCalculationStateOfScreenSplit(calculationStates, true, null, screenNr, splitNr);
