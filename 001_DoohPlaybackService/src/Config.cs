@@ -220,10 +220,10 @@ public class MockConfig
     public int AdServingApiTestMockDelayMs { get; set; } = 0;
 
     public string AdServingApiMockSpotA { get; set; } =
-        "{\"SpotId\":7492,\"SpotInstanceId\":6012,\"FileName\":\"_7803_v.1_BKH.jpg\",\"SpotDuration\":10.0,\"TrackingStartUrls\":[\"https://spotstarted.example\"],\"TrackingCompleteUrls\":[\"https://spotended.example\"]}";
+        "{\"SpotId\":7492,\"SpotInstanceId\":6012,\"FileName\":\"_7803_v.1_BKH.jpg\",\"SpotDuration\":10,\"TrackingStartUrls\":[\"https://spotstarted.example\"],\"TrackingCompleteUrls\":[\"https://spotended.example\"]}";
 
     public string AdServingApiMockSpotB { get; set; } =
-        "{\"SpotId\":7952,\"SpotInstanceId\":6013,\"FileName\":\"_8263_v.1_city.png\",\"SpotDuration\":10.0,\"TrackingStartUrls\":[\"https://spotstarted.example\"],\"TrackingCompleteUrls\":[\"https://spotended.example\"]}";
+        "{\"SpotId\":7952,\"SpotInstanceId\":6013,\"FileName\":\"_8263_v.1_city.png\",\"SpotDuration\":10,\"TrackingStartUrls\":[\"https://spotstarted.example\"],\"TrackingCompleteUrls\":[\"https://spotended.example\"]}";
 }
 
 /// <summary>

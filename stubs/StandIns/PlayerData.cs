@@ -80,12 +80,13 @@ public static class PlayerData
            $"<Items validFromDate=\"\" validToDate=\"\" validFromTime=\"\" validToTime=\"\">{sis}</Items></Block>";
 
     // screen 1: split 1 plays PS 10 with a loop block, a DOOH block (simple, guaranteed frequency and live tag SIs)
-    // and the block of the ad-serving spots
+    // and the block of the ad-serving spots (the stand-in's and those of the program's mock)
     private static string Playlist
         => "<Playlist><SplitScreen nr=\"1\" psID=\"10\" /><PS id=\"10\">" +
            Block(1, "LOOP", Si(1001, 501, "loop-a") + Si(1002, 502, "loop-b")) +
            Block(2, "DOOH", Si(2001, 601, "dooh-simple") + Si(2002, 602, "dooh-frequency") +
                             Si(2003, 603, "dooh-live-tags", "<LiveTags><Tag key=\"ADV_SEGMENTS\"><Value>sports</Value></Tag></LiveTags>")) +
-           Block(3, "SSP", Si(3001, 701, "ad-a") + Si(3002, 702, "ad-b")) +
+           Block(3, "SSP", Si(3001, 701, "ad-a") + Si(3002, 702, "ad-b") +
+                           Si(6012, 7492, "_7803_v.1_BKH") + Si(6013, 7952, "_8263_v.1_city")) +
            "</PS></Playlist>";
 }

@@ -39,6 +39,14 @@ public class DoohServiceTests
     }
 
     [Fact]
+    public void SpotStartPlansTheMockAdServingSpotWhenNoDoohSpotIsDue()
+    {
+        using var run = new Running(new() { ["Dooh:EnableSsp"] = "true", ["Mock:MockAdServingApi"] = "true" });
+
+        run.PlanSpot(until: x => x.Payload.Contains("\"spotInstanceID\":\"6012\""));
+    }
+
+    [Fact]
     public void SyncFollowerPlansNoSpot()
     {
         using var run = new Running(new()
