@@ -53,7 +53,7 @@ namespace Peltara.Framework.QtPlayer
         public static string DefaultStatsConnectionString { get; }
         public static string Server { get => Get("common", "SERVER", string.Empty); }
         public static bool ServerUsesHttps { get => Get("common", "HTTPS", false); }
-        public static bool IgnoreSslErrors { get => Get("common", "IGNORE_SSL_ERRORS", true); }
+        public static bool IgnoreSslErrors { get => Get("common", "IGNORE_SSL_ERRORS", false); }
         public static string Proxy { get => Get("common", "PROXY", string.Empty); }
         public static string ProxyUser { get => Get("common", "PROXY_USER", string.Empty); }
         public static string ProxyPassword { get => Get("common", "PROXY_PASS", string.Empty); }

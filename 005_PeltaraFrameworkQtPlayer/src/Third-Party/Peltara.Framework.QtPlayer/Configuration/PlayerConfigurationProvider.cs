@@ -21,7 +21,7 @@ namespace Peltara.Framework.QtPlayer.Configuration
 
         public override void Load()
         {
-            Data = db.Settings.ToDictionary(GetKey, x => { return x.Value; }, StringComparer.OrdinalIgnoreCase);
+            Data = db.Settings.ToDictionary(GetKey, x => { return x.Value ?? x.DefaultValue; }, StringComparer.OrdinalIgnoreCase);
             OnReload();
         }
 
