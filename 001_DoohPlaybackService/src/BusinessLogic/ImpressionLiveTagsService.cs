@@ -121,9 +121,9 @@ namespace DoohPlaybackService.BusinessLogic
 
                     var id = spotInstance.SI.SpotInstanceID;
                     var impressionsSum = spotInstance.LiveTagsImpressionsPriority.ToString();
-                    var liveTagImpressionsForLog = spotInstance.ActiveLiveTagsImpressionsInfos
+                    var liveTagImpressionsForLog = spotInstance.ActiveLiveTagsImpressionsInfos?
                         .Select(x => $"{x.Segment}({x.Impressions})")
-                        .ToList();
+                        .ToList() ?? new List<string>();
 
                     logger.LogDebug(
                         "| {SpotInstanceId}| {TargetPlayTimesToday}| {Impressions}| {ImpressionDetails}|",

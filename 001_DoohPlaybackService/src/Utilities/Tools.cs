@@ -70,7 +70,7 @@ namespace DoohPlaybackService.Utilities
             return String.Equals(objJson1, objJson2, StringComparison.OrdinalIgnoreCase);
         }
 
-        public TimeSpan TimeSpanNow() => new(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+        public TimeSpan TimeSpanNow() => TimeSpan.FromSeconds((int)DateTime.Now.TimeOfDay.TotalSeconds);
 
         public DateTime DateTimeNow() => baseConfig.Mock.DateTimeNow ?? DateTime.Now;
 
@@ -723,6 +723,7 @@ namespace DoohPlaybackService.Utilities
             if (TryGetHostFromUriString(baseConfig.Common.Server, out var host))
             {
                 uriBuilder.Host = host;
+                uriBuilder.Port = int.TryParse(baseConfig.Common.Server.TrimEnd('/').Split(':').Last(), out var serverPort) ? serverPort : uriBuilder.Port;
             }
 
             // change port if it is set
@@ -756,6 +757,7 @@ namespace DoohPlaybackService.Utilities
             if (TryGetHostFromUriString(baseConfig.DoohPlaybackService.AdServingServerHost, out var host))
             {
                 uriBuilder.Host = host;
+                uriBuilder.Port = int.TryParse(baseConfig.DoohPlaybackService.AdServingServerHost.TrimEnd('/').Split(':').Last(), out var serverPort) ? serverPort : uriBuilder.Port;
             }
 
             // change port if it is set

@@ -41,7 +41,8 @@ internal static class PlayerFiles
     });
 
     /// <summary>
-    ///     V1: live-tag SIs in category groups; 2004 (other location) and 2005 (other category) rank higher when let through.
+    ///     V1: live-tag SIs in category groups; 2004 (other location, no placement blocks) and 2005 (other category) rank
+    ///     higher when let through.
     /// </summary>
     public static string UdcV1() => JsonSerializer.Serialize(new
     {
@@ -59,7 +60,7 @@ internal static class PlayerFiles
         SiId = siId,
         TargetPlaytimesPerDay = new Dictionary<string, int> { [Today] = 100 },
         CategoryGroups = new[] { categoryGroup },
-        PsBlocks = Array.Empty<object>(),
+        PsBlocks = siId == 2004 ? null : Array.Empty<object>(),
         ConflictTagIds = Array.Empty<int>(),
         DoohPriority = doohPriority
     };

@@ -39,6 +39,7 @@ public class PlaytimesDatabaseTests
         Assert.Equal(2, playtimes.GetPlaytimesToSend().Count);
 
         playtimes.UpdateSentPlaytimes(toSend);
+        Assert.Empty(playtimes.GetPlaytimesToSend());
         playtimes.DeleteOldPlaytimesFromDb();
 
         var db = scope.ServiceProvider.GetRequiredService<PlaytimesDbContext>();

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using DoohPlaybackService.BusinessLogic.AdServing;
 using DoohPlaybackService.DTOs;
 using DoohPlaybackService.Interfaces.BusinessLogic;
 using DoohPlaybackService.Interfaces.BusinessLogic.AdServing;
@@ -64,6 +65,9 @@ public class ServerClientsTests
         Assert.Equal("box-17", (string?)entry["reportId"]);
         Assert.Equal((2002, 3, 100, 1), ((int)entry["data"]!["spotInstanceId"]!, (int)entry["data"]!["actualPlaytimes"]!,
             (int)entry["data"]!["targetPlaytimes"]!, (int)entry["data"]!["fillUpPlaytimes"]!));
+
+        reporting.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
+        Assert.True(reporting.ExecuteTask!.IsCompleted);
     }
 
     private static bool SentToServer(TestServices services)
@@ -88,6 +92,7 @@ public class ServerClientsTests
 
         Assert.Equal("3001", spot.SpotInstance!.SpotInstanceID);
         Assert.True(services.Get<IAdServingSpotService>().SpotIsAdServingSpot(3001));
+        Assert.Equal("3001", ((AdServingSpotService)services.Get<IAdServingSpotService>()).GetLastAdServingSpot(1)?.SpotInstanceID);
         Assert.Contains(api.Requests, x => x.Method == "GET" && x.PathAndQuery == $"{AdServingPath}/NextSpot?screenNr=1&api-version=1.1");
 
         var reporting = services.Get<IAdServingReportingService>();

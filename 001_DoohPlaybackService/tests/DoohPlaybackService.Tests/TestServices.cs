@@ -7,7 +7,8 @@ using Microsoft.Extensions.Logging;
 namespace DoohPlaybackService.Tests;
 
 /// <summary>
-///     The program's own DI (AddServices + AddPlaytimesDb) on a temporary folder and SQLite file.
+///     The program's own DI (AddServices + AddPlaytimesDb) on a temporary folder and SQLite file, with the scope
+///     validation of the host's Development environment.
 /// </summary>
 internal sealed class TestServices : IDisposable
 {
@@ -31,7 +32,7 @@ internal sealed class TestServices : IDisposable
         services.AddServices(configuration);
         services.AddPlaytimesDb(configuration);
         services.PostConfigure<Config>(c => c.DoohPlaybackService.DataDir = new DirectoryInfo(Folder));
-        Provider = services.BuildServiceProvider();
+        Provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true });
     }
 
     public string Folder { get; }

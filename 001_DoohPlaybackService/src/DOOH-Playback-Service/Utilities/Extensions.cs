@@ -64,15 +64,14 @@ public static class Extensions
 
     public static CancellationToken CreateLinkedTokenWithTimeout(this CancellationToken ct, int timeoutMs)
     {
-        var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-
         if (timeoutMs < 1)
         {
             return ct;
         }
 
-        var fireAndForgetCts = new CancellationTokenSource(timeoutMs);
-        fireAndForgetCts.Token.Register(() => linkedCts.Cancel());
+        var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        linkedCts.CancelAfter(timeoutMs);
+        linkedCts.Token.Register(linkedCts.Dispose);
 
         return linkedCts.Token;
     }

@@ -14,7 +14,7 @@ public class PlayerLiveTag
         return new LiveTag
         {
             Name = Name,
-            Values = Values.Select(x => x.Value).ToList()
+            Values = Values?.Select(x => x.Value).ToList() ?? new List<string>()
         };
     }
 }

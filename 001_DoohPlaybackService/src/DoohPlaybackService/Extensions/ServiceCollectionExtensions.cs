@@ -81,7 +81,7 @@ public static class ServiceCollectionExtensions
 
     private static IServiceCollection AddAdServing(this IServiceCollection services)
     {
-        var serviceProvider = services.BuildServiceProvider();
+        using var serviceProvider = services.BuildServiceProvider();
         using (var scope = serviceProvider.CreateScope())
         {
             var config = scope.ServiceProvider.GetService<IOptionsMonitor<Config>>()?.CurrentValue;

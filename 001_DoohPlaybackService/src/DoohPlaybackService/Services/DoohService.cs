@@ -374,6 +374,10 @@ public class DoohService : BackgroundService
         {
             logger.LogWarning("Unable to save DOOH play time. Reason: {Reason}.", e.Message);
         }
+        catch (Exception e)
+        {
+            logger.LogError(e, "Failed to save DOOH play time of SI <{SpotInstanceId}>.", spotEnded.SpotInstanceID);
+        }
     }
 
     private bool IsDoohSpot(int siId, int screenNr)

@@ -32,7 +32,7 @@ public class PlaytimesReportingBackgroundService : BackgroundService
     public override Task StopAsync(CancellationToken cancellationToken)
     {
         logger.LogInformation("Stopped hosted service <PlaytimesReportingBackgroundService>.");
-        return Task.CompletedTask;
+        return base.StopAsync(cancellationToken);
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) =>

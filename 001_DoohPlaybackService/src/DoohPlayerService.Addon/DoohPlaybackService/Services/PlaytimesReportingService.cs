@@ -233,6 +233,8 @@ internal sealed class PlaytimesReportingService : IPlaytimesReportingService
                 .GroupBy(x => new { x.DateId, x.SpotInstanceId, x.ScreenNumber })
                 .Select(x => x.ToList().OrderByDescending(y => y.FinishTime).ToList())
                 .Select(x => x.First())
+                .AsEnumerable()
+                .Where(x => !x.SentToServer)
                 .Take(config.Dooh.SendDoohPlaytimesReportBatchSize)
                 .ToList();
             logger.LogInformation("Got {count} playtimes to send to server.", result.Count);

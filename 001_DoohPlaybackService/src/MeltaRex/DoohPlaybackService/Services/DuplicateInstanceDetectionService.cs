@@ -9,12 +9,12 @@ namespace DoohPlaybackService.Services;
 
 public sealed class DuplicateInstanceDetectionService(
     ILogger<DuplicateInstanceDetectionService> logger,
-    IOptionsSnapshot<Config> configOptionsSnapshot,
+    IOptionsMonitor<Config> configOptionsMonitor,
     IProcessService instanceLockProvider) : BackgroundService
 {
 
     private ILogger<DuplicateInstanceDetectionService> Logger { get; } = logger;
-    private IOptionsSnapshot<Config> ConfigOptionsSnapshot { get; } = configOptionsSnapshot;
+    private IOptionsMonitor<Config> ConfigOptionsMonitor { get; } = configOptionsMonitor;
     private IProcessService InstanceLockProvider { get; } = instanceLockProvider;
 
 
@@ -38,10 +38,10 @@ public sealed class DuplicateInstanceDetectionService(
         var versionInfo = FileVersionInfo.GetVersionInfo(executingAssembly.Location);
         var currentProcess = Process.GetCurrentProcess();
         Logger.LogInformation("#################################################################################");
-        Logger.LogInformation("### Started addon {AddonName} - {ProductVersion} - {ProcessId}", ConfigOptionsSnapshot.Value.DoohPlaybackService.AddonName, versionInfo.ProductVersion, currentProcess.Id);
+        Logger.LogInformation("### Started addon {AddonName} - {ProductVersion} - {ProcessId}", ConfigOptionsMonitor.CurrentValue.DoohPlaybackService.AddonName, versionInfo.ProductVersion, currentProcess.Id);
         Logger.LogInformation("#################################################################################");
 
-        if (ConfigOptionsSnapshot.Value.Mock.MockAdServingApi)
+        if (ConfigOptionsMonitor.CurrentValue.Mock.MockAdServingApi)
         {
             Logger.LogWarning(
                 "AdServing API is mocked for testing mode. No actual requests to the AdServing API are performed.");
@@ -54,7 +54,7 @@ public sealed class DuplicateInstanceDetectionService(
         var versionInfo = FileVersionInfo.GetVersionInfo(executingAssembly.Location);
         var currentProcess = Process.GetCurrentProcess();
         Logger.LogInformation("#################################################################################");
-        Logger.LogInformation("### Stopping addon {AddonName} - {ProductVersion} - {ProcessId}", ConfigOptionsSnapshot.Value.DoohPlaybackService.AddonName, versionInfo.ProductVersion, currentProcess.Id);
+        Logger.LogInformation("### Stopping addon {AddonName} - {ProductVersion} - {ProcessId}", ConfigOptionsMonitor.CurrentValue.DoohPlaybackService.AddonName, versionInfo.ProductVersion, currentProcess.Id);
         Logger.LogInformation("#################################################################################");
     }
 }

@@ -14,7 +14,7 @@ public sealed class ProcessService(
 
     public void TerminateOtherProcesses()
     {
-        var currentProcess = Process.GetCurrentProcess();
+        using var currentProcess = Process.GetCurrentProcess();
         var processes = Process.GetProcessesByName(currentProcess.ProcessName)
             .Where(x => x.Id != currentProcess.Id)
             .ToImmutableList();
@@ -33,13 +33,15 @@ public sealed class ProcessService(
 
                 Logger.LogDebug("Waiting for process to exit - {ProcessName} (PID: {ProcessId})", process.ProcessName, process.Id);
                 process.WaitForExit(5000);
-
-                Logger.LogDebug("Disposing process - {ProcessName} (PID: {ProcessId})", process.ProcessName, process.Id);
-                process.Dispose();
             }
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Failed to terminate process: {ProcessName} (PID: {ProcessId})", process.ProcessName, process.Id);
+            }
+            finally
+            {
+                Logger.LogDebug("Disposing process - {ProcessName} (PID: {ProcessId})", process.ProcessName, process.Id);
+                process.Dispose();
             }
         }
     }

@@ -164,7 +164,7 @@ namespace DoohPlaybackService.BusinessLogic
                 return true;
             }
 
-            var matchingSi = siLastPlaybackList.FirstOrDefault(x => x.ScreenNr == screenNr && x.SplitNr == splitNr && x.SiId == Convert.ToInt32(si.SI.SpotInstanceID));
+            var matchingSi = siLastPlaybackList.FirstOrDefault(x => x.ScreenNr == screenNr && x.SplitNr == splitNr && int.TryParse(si.SI.SpotInstanceID, out var siId) && x.SiId == siId);
             var lastPlaybackEnd = matchingSi?.LastPlaybackEnd;
             var lastPlanned = matchingSi?.LastPlanned;
 

@@ -115,6 +115,7 @@ public class AdServingSpotService : IAdServingSpotService
 
         adServingSpotQueue.Add(spotFromApi);
         RegisterAdServingSpot(spotFromApi.SpotInstanceId);
+        lastReturnedAdServingSpots.Where(x => x.ScreenNr == screenNr).ToList().ForEach(x => x.Si = spotInPlaylist);
 
         return spotInPlaylist;
     }

@@ -43,11 +43,11 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                     TargetPlaytimesPercent = 0,
                     TargetPlaytimesSec = 0,
                     CategoryGroups = spotInstance.CategoryGroups.Abstract().ToList(),
-                    PsBlocks = spotInstance.PsBlocks.Select(x => new UdcPsBlock
+                    PsBlocks = spotInstance.PsBlocks?.Select(x => new UdcPsBlock
                     {
                         Id = x.Id,
                         CategoryGroups = x.CategoryGroups.Abstract().ToList()
-                    }).ToList()
+                    }).ToList() ?? new List<UdcPsBlock>()
                 };
                 yield return newUcdSpotInstance;
             }
