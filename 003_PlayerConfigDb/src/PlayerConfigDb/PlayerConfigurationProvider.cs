@@ -23,7 +23,14 @@ namespace Peltara.Extensions.Configuration.PlayerConfigDb
                     () => Source.FileProvider.Watch(Source.FileName),
                     () => {
                         Thread.Sleep(Source.ReloadDelay);
-                        Load();
+                        try
+                        {
+                            Load();
+                        }
+                        catch (Exception)
+                        {
+                            // the database is being replaced or locked: keep the settings of the last load
+                        }
                     });
             }
         }
