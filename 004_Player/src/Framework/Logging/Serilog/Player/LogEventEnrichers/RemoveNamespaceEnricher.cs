@@ -17,7 +17,9 @@ namespace Peltara.Extensions.Logging.Serilog.Player.LogEventEnrichers
         {
             if (logEvent.Properties.GetValueOrDefault("SourceContext") is ScalarValue scalarValue)
             {
-                var cleanedValue = (scalarValue.Value as string)?.Replace(Namespace, String.Empty);
+                var cleanedValue = scalarValue.Value is string sourceContext && sourceContext.StartsWith(Namespace, StringComparison.Ordinal)
+                    ? sourceContext.Substring(Namespace.Length)
+                    : scalarValue.Value as string;
 
                 var sourceContextProp = new LogEventProperty
                 (
