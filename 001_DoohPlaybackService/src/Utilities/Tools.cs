@@ -708,6 +708,12 @@ namespace DoohPlaybackService.Utilities
         }
 
         /// <summary>
+        /// The port that an uri string names ("host:port" or "scheme://host:port"), else -1 (the scheme's default port).
+        /// </summary>
+        private static int GetPortFromUriString(string uriString)
+            => int.TryParse(uriString.TrimEnd('/').Split(':').Last(), out var port) ? port : -1;
+
+        /// <summary>
         /// Create an uri builder based on the server host that is stored in the common config.
         /// </summary>
         public UriBuilder GetServerHostUriBuilder(int port)
@@ -723,7 +729,7 @@ namespace DoohPlaybackService.Utilities
             if (TryGetHostFromUriString(baseConfig.Common.Server, out var host))
             {
                 uriBuilder.Host = host;
-                uriBuilder.Port = int.TryParse(baseConfig.Common.Server.TrimEnd('/').Split(':').Last(), out var serverPort) ? serverPort : uriBuilder.Port;
+                uriBuilder.Port = GetPortFromUriString(baseConfig.Common.Server);
             }
 
             // change port if it is set
@@ -757,7 +763,7 @@ namespace DoohPlaybackService.Utilities
             if (TryGetHostFromUriString(baseConfig.DoohPlaybackService.AdServingServerHost, out var host))
             {
                 uriBuilder.Host = host;
-                uriBuilder.Port = int.TryParse(baseConfig.DoohPlaybackService.AdServingServerHost.TrimEnd('/').Split(':').Last(), out var serverPort) ? serverPort : uriBuilder.Port;
+                uriBuilder.Port = GetPortFromUriString(baseConfig.DoohPlaybackService.AdServingServerHost);
             }
 
             // change port if it is set

@@ -115,7 +115,11 @@ public class AdServingSpotService : IAdServingSpotService
 
         adServingSpotQueue.Add(spotFromApi);
         RegisterAdServingSpot(spotFromApi.SpotInstanceId);
-        lastReturnedAdServingSpots.Where(x => x.ScreenNr == screenNr).ToList().ForEach(x => x.Si = spotInPlaylist);
+        var lastReturnedAdServingSpot = lastReturnedAdServingSpots.FirstOrDefault(x => x.ScreenNr == screenNr);
+        if (lastReturnedAdServingSpot != null)
+        {
+            lastReturnedAdServingSpot.Si = spotInPlaylist;
+        }
 
         return spotInPlaylist;
     }
