@@ -145,27 +145,25 @@ namespace DoohPlaybackService.Utilities
                 return liveTags;
             }
 
-            var childNodes = si.ChildNodes;
-
-            foreach (var childNode in childNodes)
+            foreach (XmlNode childNode in si.ChildNodes)
             {
-                if (!string.Equals(((XmlNode)childNode).Name, "LiveTags", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(childNode.Name, "LiveTags", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                var tagGroups = ((XmlNode)childNode!).ChildNodes;
+                var tagGroups = childNode.ChildNodes;
 
-                foreach (var tagGroup in tagGroups)
+                foreach (XmlNode tagGroup in tagGroups)
                 {
-                    var tagGroupName = ((XmlNode)tagGroup).Attributes!["key"]?.Value;
+                    var tagGroupName = tagGroup.Attributes!["key"]?.Value;
                     var values = new List<string>();
 
-                    var tagGroupChildNodes = ((XmlNode)tagGroup).ChildNodes;
+                    var tagGroupChildNodes = tagGroup.ChildNodes;
 
-                    foreach (var tagGroupChildNode in tagGroupChildNodes)
+                    foreach (XmlNode tagGroupChildNode in tagGroupChildNodes)
                     {
-                        values.Add(((XmlNode)tagGroupChildNode).InnerText);
+                        values.Add(tagGroupChildNode.InnerText);
                     }
 
                     liveTags.Add(new LiveTag { Name = tagGroupName, Values = values });
@@ -198,11 +196,11 @@ namespace DoohPlaybackService.Utilities
 
         public XmlElement LoadPlaytimesXml(int screenNr)
         {
-            var playlistXml = new XmlDocument();
+            var playtimesXml = new XmlDocument();
 
-            playlistXml.Load(Path.Combine(config.DataDir.ToString(), "playtimes", $"{screenNr}.xml"));
+            playtimesXml.Load(Path.Combine(config.DataDir.ToString(), "playtimes", $"{screenNr}.xml"));
 
-            return playlistXml.DocumentElement!;
+            return playtimesXml.DocumentElement!;
         }
 
         public List<int> GetDoohSplits(int screenNr)
@@ -221,18 +219,18 @@ namespace DoohPlaybackService.Utilities
 
                 var xmlSplits = playlistXml.SelectNodes("//SplitScreen");
 
-                foreach (var xmlSplit in xmlSplits!)
+                foreach (XmlNode xmlSplit in xmlSplits!)
                 {
                     try
                     {
-                        var psId = ((XmlNode)xmlSplit).Attributes!["psID"]!.Value;
+                        var psId = xmlSplit.Attributes!["psID"]!.Value;
 
                         if (!PsContainsDoohBlock(psId, playlistXml))
                         {
                             continue;
                         }
 
-                        splits.Add(Convert.ToInt32(((XmlNode)xmlSplit).Attributes!["nr"]!.Value));
+                        splits.Add(Convert.ToInt32(xmlSplit.Attributes!["nr"]!.Value));
                     }
                     catch (Exception e)
                     {
@@ -266,14 +264,14 @@ namespace DoohPlaybackService.Utilities
             }
         }
 
-        private static readonly object UpdateOrCreateSiIdInScreenSplitLockObj = new object();
+        private static readonly object SiPlaybackLock = new object();
 
         /// <summary>
         /// Add new SI playback info on screen/split or update existing one.
         /// </summary>
         public void UpdateOrCreateSiPlaybackInScreenSplit(List<SiPlaybackInScreenSplit> siList, int siId, int screenNr, int splitNr, DateTime? lastPlaybackEnd, DateTime? lastPlanned)
         {
-            lock (UpdateOrCreateSiIdInScreenSplitLockObj)
+            lock (SiPlaybackLock)
             {
                 var existingSiInScreenSplit = siList.FirstOrDefault(x => x.ScreenNr == screenNr && x.SplitNr == splitNr && x.SiId == siId);
 
@@ -418,7 +416,7 @@ namespace DoohPlaybackService.Utilities
         public List<int> GetSplitsForPsId(string psId, XmlNode playlistXml)
         {
             var xmlSplits = playlistXml.SelectNodes("//SplitScreen[@psID='" + psId + "']");
-            return xmlSplits!.Cast<object>().Select(split => Convert.ToInt32(((XmlNode)split).Attributes!["nr"]!.Value)).ToList();
+            return xmlSplits!.Cast<XmlNode>().Select(split => Convert.ToInt32(split.Attributes!["nr"]!.Value)).ToList();
         }
         #endregion
 
@@ -432,9 +430,9 @@ namespace DoohPlaybackService.Utilities
         private int ExtractIntValueFromMqttTopic(string topic, string key)
         {
             var index = topic.IndexOf(key, StringComparison.OrdinalIgnoreCase) + key.Length + 1;
-            var screenNrString = topic.Substring(index);
-            var indexSlash = screenNrString.IndexOf('/');
-            return Convert.ToInt32(screenNrString.Substring(0, indexSlash));
+            var textAfterKey = topic.Substring(index);
+            var indexSlash = textAfterKey.IndexOf('/');
+            return Convert.ToInt32(textAfterKey.Substring(0, indexSlash));
         }
 
         public OperationTime GetOperationTimeForScreenForDay(int screenNr, DateTime day)
@@ -450,17 +448,17 @@ namespace DoohPlaybackService.Utilities
 
             var playtimesForToday = new List<OperationTime>();
 
-            foreach (var xmlPlaytimeNode in xmlPlayTimes!)
+            foreach (XmlNode xmlPlaytimeNode in xmlPlayTimes!)
             {
-                var playDate = Convert.ToDateTime(((XmlNode)xmlPlaytimeNode).Attributes!["PlayDate"]!.Value).Date;
+                var playDate = Convert.ToDateTime(xmlPlaytimeNode.Attributes!["PlayDate"]!.Value).Date;
 
                 if (playDate != day)
                 {
                     continue;
                 }
 
-                var from = Convert.ToDateTime(((XmlNode)xmlPlaytimeNode).Attributes!["PlayFrom"]!.Value);
-                var to = Convert.ToDateTime(((XmlNode)xmlPlaytimeNode).Attributes!["PlayTo"]!.Value);
+                var from = Convert.ToDateTime(xmlPlaytimeNode.Attributes!["PlayFrom"]!.Value);
+                var to = Convert.ToDateTime(xmlPlaytimeNode.Attributes!["PlayTo"]!.Value);
 
                 playtimesForToday.Add(new OperationTime { From = from.TimeOfDay, To = to.TimeOfDay });
             }
@@ -470,8 +468,8 @@ namespace DoohPlaybackService.Utilities
 
             if (playtimesForToday.Count > 1)
             {
-                var psf = string.Join(" , ", playtimesForToday.Select(x => $"{x.From}-{x.To}"));
-                logger.LogWarning("Found more than 1 operation time for screen <{ScreenNr}> for today: <{PlaytimesToPrint}>.", screenNr, psf);
+                var playtimesToPrint = string.Join(" , ", playtimesForToday.Select(x => $"{x.From}-{x.To}"));
+                logger.LogWarning("Found more than 1 operation time for screen <{ScreenNr}> for today: <{PlaytimesToPrint}>.", screenNr, playtimesToPrint);
             }
 
             logger.LogDebug("Operation time for screen <{ScreenNr}> for today: <{PlaytimeFrom}-{PlaytimeTo}>.", screenNr, operationTime?.From, operationTime?.To);
@@ -540,19 +538,19 @@ namespace DoohPlaybackService.Utilities
                 return null;
             }
 
-            var uptParentNode = grandparentNode.SelectSingleNode("..");
-            var psId = uptParentNode!.Attributes!["id"]!.Value;
+            var psNode = grandparentNode.SelectSingleNode("..");
+            var psId = psNode!.Attributes!["id"]!.Value;
 
-            var validFromDateTime1 = CreateFromDateTime(validFromDateBlock, validFromTimeBlock);
-            var validToDateTime1 = CreateToDateTime(validToDateBlock, validToTimeBlock);
+            var blockValidFrom = CreateFromDateTime(validFromDateBlock, validFromTimeBlock);
+            var blockValidTo = CreateToDateTime(validToDateBlock, validToTimeBlock);
 
             // calculate validity range of the SI
-            var validFromDate = CreateFromDateTime(validFromDateSi, validFromDateTimeSi);
-            var validToDate = CreateToDateTime(validToDateSi, validToDateTimeSi);
+            var siValidFrom = CreateFromDateTime(validFromDateSi, validFromDateTimeSi);
+            var siValidTo = CreateToDateTime(validToDateSi, validToDateTimeSi);
 
             // take the narrower range of block and SI
-            var validFromDateTime = new List<DateTime> { validFromDateTime1, validFromDate }.Max();
-            var validToDateTime = new List<DateTime> { validToDateTime1, validToDate }.Min();
+            var validFromDateTime = new List<DateTime> { blockValidFrom, siValidFrom }.Max();
+            var validToDateTime = new List<DateTime> { blockValidTo, siValidTo }.Min();
 
             var validFromTime = validFromTimeSi;
             var validToTime = validToTimeSi;
@@ -580,7 +578,7 @@ namespace DoohPlaybackService.Utilities
                     ValidToTime = validToTime
                 },
                 ValidWeekdays = validWeekdaysSi,
-                Priority = Convert.ToInt32(prio),
+                Priority = prio,
                 ConflictTagIds = udcSi.ConflictTagIds,
                 DoohPriority = udcSi.DoohPriority,
                 TargetPlaytimesPerDay = udcSi.TargetPlaytimesPerDay.GetPlaytimesForToday(),
