@@ -18,7 +18,7 @@ namespace DoohPlaybackService.BusinessLogic
 {
     public class SpotCalculator : ISpotCalculator
     {
-        private readonly System.IServiceProvider serviceProvider;
+        private readonly IServiceProvider serviceProvider;
         private readonly ILogger<SpotCalculator> logger;
         private readonly Config config;
         private readonly ITools tools;
@@ -136,7 +136,7 @@ namespace DoohPlaybackService.BusinessLogic
             List<SiPlaybackInScreenSplit> siLastPlaybackList,
             int currentSiId)
         {
-            var previouslyPlannedSpot = GetLastCalculatedSiIdForScreenSplit(screenNr, splitNr);
+            var previouslyPlannedSpot = GetLastCalculatedSiForScreenSplit(screenNr, splitNr);
             var spotInstances = lastKnownValidDoohSIsForScreenSplit.FirstOrDefault(
                     x => x.ScreenNr == screenNr && x.SplitNr == splitNr)
                 ?.SiList;
@@ -167,9 +167,7 @@ namespace DoohPlaybackService.BusinessLogic
 
             var nextAdServingSpot = GetNextAdServingSpot(screenNr, liveTags);
 
-            var nextFillUpSpot = nextAdServingSpot ?? GetNextFillUpSpot(screenNr, possibleSpotInstances);
-
-            return nextFillUpSpot;
+            return nextAdServingSpot ?? GetNextFillUpSpot(screenNr, possibleSpotInstances);
         }
 
         private SpotInstanceCalculationResult GetNextAdServingSpot(int screenNr, IEnumerable<LiveTag> liveTags)
@@ -516,7 +514,7 @@ namespace DoohPlaybackService.BusinessLogic
                 nextSpot.SpotInstance.SpotInstanceID);
         }
 
-        private SpotInstanceCalculationResult GetLastCalculatedSiIdForScreenSplit(int screenNr, int splitNr)
+        private SpotInstanceCalculationResult GetLastCalculatedSiForScreenSplit(int screenNr, int splitNr)
         {
             SpotInstanceCalculationResult result;
 
@@ -992,7 +990,7 @@ namespace DoohPlaybackService.BusinessLogic
             }
             catch (Exception e)
             {
-                logger.LogError(e, $"Failed to filter SIs based on screen categories.");
+                logger.LogError(e, "Failed to filter SIs based on screen categories.");
 
                 throw;
             }
@@ -1228,14 +1226,14 @@ namespace DoohPlaybackService.BusinessLogic
 
             try
             {
-                logger.LogDebug("Si <{SpotInstanceIs}> last calculated target playback is saved as <{LastCalculatedTargetPlayback}> in queue.", siAtHand.SI.SpotInstanceID, siAtHand.LastCalculatedTargetPlayback);
-                logger.LogDebug("Si <{SpotInstanceIs}> next target playback is saved as <{NextTargetPlayback}> in queue.", siAtHand.SI.SpotInstanceID, siAtHand.NextTargetPlayback);
+                logger.LogDebug("Si <{SpotInstanceId}> last calculated target playback is saved as <{LastCalculatedTargetPlayback}> in queue.", siAtHand.SI.SpotInstanceID, siAtHand.LastCalculatedTargetPlayback);
+                logger.LogDebug("Si <{SpotInstanceId}> next target playback is saved as <{NextTargetPlayback}> in queue.", siAtHand.SI.SpotInstanceID, siAtHand.NextTargetPlayback);
 
                 logger.LogInformation("Set new target playback time to <{NextTargetPlayback}> for SI <{SpotInstanceId}>.", siAtHand.NextTargetPlayback, siAtHand.SI?.SpotInstanceID);
             }
-            catch (Exception rest)
+            catch (Exception e)
             {
-                logger.LogWarning(rest, "Failed to log new target playback time for SI <{SpotInstanceId}>.", siAtHand.SI?.SpotInstanceID);
+                logger.LogWarning(e, "Failed to log new target playback time for SI <{SpotInstanceId}>.", siAtHand.SI?.SpotInstanceID);
             }
         }
 
