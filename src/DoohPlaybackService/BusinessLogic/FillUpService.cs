@@ -80,7 +80,7 @@ namespace DoohPlaybackService.BusinessLogic
                 .Select(x => new SiWithIntervalFraction()
                 {
                     Si = x,
-                    IntervalFraction = (double)x.GetPlayoutIntervalSeconds() / (double)maxInterval
+                    IntervalFraction = (double)x.GetPlayoutIntervalSeconds() / maxInterval
                 })
                 .ToList();
 

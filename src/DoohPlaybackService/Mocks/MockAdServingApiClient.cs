@@ -8,7 +8,6 @@ using DoohPlaybackService.Utilities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
-using GetNextSpotResponse = DoohPlaybackService.Communication.Rest.AdServing.Models.GetNextSpotResponse;
 
 namespace DoohPlaybackService.Mocks;
 
@@ -50,7 +49,7 @@ public class MockAdServingApiClient : IAdServingApiClient
         return lastSpotResponseWasA ? CreateSpotResponseB() : CreateSpotResponseA();
     }
 
-    public Task<Communication.Rest.AdServing.Models.GetNextSpotResponse> GetNextSpotWithLiveTagsAsync(int screenNr, IEnumerable<string> liveTags, CancellationToken ct = default)
+    public Task<GetNextSpotResponse> GetNextSpotWithLiveTagsAsync(int screenNr, IEnumerable<string> liveTags, CancellationToken ct = default)
     {
         throw new NotSupportedException();
     }

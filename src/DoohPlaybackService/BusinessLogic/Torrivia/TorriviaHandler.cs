@@ -54,7 +54,7 @@ public class TorriviaHandler : ITorriviaHandler
         try
         {
             var keysToRemove = LiveTagsSnapshots
-                .Where(x => x.Value.TimeStamp < DateTime.Now.AddSeconds(-config.CleanupOldLiveTagsSnapshotsOlderThanSec)).Select(x => x.Key).ToList()!;
+                .Where(x => x.Value.TimeStamp < DateTime.Now.AddSeconds(-config.CleanupOldLiveTagsSnapshotsOlderThanSec)).Select(x => x.Key).ToList();
 
             var counter = 0;
             foreach (var key in keysToRemove)
