@@ -566,8 +566,8 @@ public class DoohPlaybackServiceConfig
     private static bool IsLinuxStatic()
     {
         var os = Environment.OSVersion;
-        var pid = os.Platform;
-        return pid == PlatformID.Unix;
+        var platform = os.Platform;
+        return platform == PlatformID.Unix;
     }
 
     private static string RootPath()

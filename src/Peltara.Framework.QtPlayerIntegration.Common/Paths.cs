@@ -10,14 +10,14 @@ namespace Peltara.Framework.QtPlayerIntegration
         {
             get
             {
-                var p = Environment.GetEnvironmentVariable("GF_INSTALL_ROOT");
-                if (string.IsNullOrWhiteSpace(p))
+                var mainPath = Environment.GetEnvironmentVariable("GF_INSTALL_ROOT");
+                if (string.IsNullOrWhiteSpace(mainPath))
                 {
-                    p = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                    mainPath = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                         ? @"C:\GVClient"
                         : "/opt/peltara";
                 }
-                return p;
+                return mainPath;
             }
         }
 
@@ -25,12 +25,12 @@ namespace Peltara.Framework.QtPlayerIntegration
         {
             get
             {
-                var p = Environment.GetEnvironmentVariable("GF_DATA_ROOT");
-                if (string.IsNullOrWhiteSpace(p))
+                var dataPath = Environment.GetEnvironmentVariable("GF_DATA_ROOT");
+                if (string.IsNullOrWhiteSpace(dataPath))
                 {
-                    p = Path.Combine(MainPath, "data");
+                    dataPath = Path.Combine(MainPath, "data");
                 }
-                return p;
+                return dataPath;
             }
         }
 

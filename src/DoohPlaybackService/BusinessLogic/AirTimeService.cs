@@ -46,7 +46,7 @@ public class AirTimeService : IAirTimeService
                                                       config.Dooh.SspLookBehindSeconds * airTimeRatio / 100);
 
         logger.LogDebug(
-            "SspLookBehindSeconds <{this.config.Dooh.SspLookBehindSeconds}>, doohPlayoutSeconds <{doohPlayoutSeconds}>, adServingPlayoutSeconds <{adServingPlayoutSeconds}>, airTimeRatio <{airTimeRatio}>, furtherSpotAllowed <{furtherSpotAllowed}>",
+            "SspLookBehindSeconds <{SspLookBehindSeconds}>, doohPlayoutSeconds <{doohPlayoutSeconds}>, adServingPlayoutSeconds <{adServingPlayoutSeconds}>, airTimeRatio <{airTimeRatio}>, furtherSpotAllowed <{furtherSpotAllowed}>",
             config.Dooh.SspLookBehindSeconds, doohPlayoutSeconds, adServingPlayoutSeconds, airTimeRatio,
             furtherSpotAllowed);
 

@@ -65,7 +65,7 @@ namespace DoohPlaybackService.BusinessLogic
 
             List<DoohSpotInstance> spotList = siList
                 .Where(queuedSi => spotInstances
-                    .Any(tempSi => string.Equals(tempSi.SI.SpotInstanceID, queuedSi.SI.SpotInstanceID, StringComparison.OrdinalIgnoreCase) && (tempSi.TargetPlaytimesToday < 1 || tempSi.PlaytimesToday < tempSi.TargetPlaytimesToday) && (queuedSi.NextTargetPlayback.HasValue || (queuedSi.IsLiveTagSpot() && IsLiveTagSpotOffCooldown(tempSi, siLastPlaybackList, screenNr, splitNr, siIdsToIgnoreAtLiveTagTimeoutCheck)))))
+                    .Any(calculatedSi => string.Equals(calculatedSi.SI.SpotInstanceID, queuedSi.SI.SpotInstanceID, StringComparison.OrdinalIgnoreCase) && (calculatedSi.TargetPlaytimesToday < 1 || calculatedSi.PlaytimesToday < calculatedSi.TargetPlaytimesToday) && (queuedSi.NextTargetPlayback.HasValue || (queuedSi.IsLiveTagSpot() && IsLiveTagSpotOffCooldown(calculatedSi, siLastPlaybackList, screenNr, splitNr, siIdsToIgnoreAtLiveTagTimeoutCheck)))))
                 .ToList();
 
             logger.LogDebug("1. filter - SI list of screen {ScreenNr} & split {SplitNr}: {@SiList}", screenNr, splitNr, spotList.Select(x => x.SI.SpotInstanceID));

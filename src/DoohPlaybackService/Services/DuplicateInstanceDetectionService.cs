@@ -10,12 +10,12 @@ namespace DoohPlaybackService.Services;
 public sealed class DuplicateInstanceDetectionService(
     ILogger<DuplicateInstanceDetectionService> logger,
     IOptionsMonitor<Config> configOptionsMonitor,
-    IProcessService instanceLockProvider) : BackgroundService
+    IProcessService processService) : BackgroundService
 {
 
     private ILogger<DuplicateInstanceDetectionService> Logger { get; } = logger;
     private IOptionsMonitor<Config> ConfigOptionsMonitor { get; } = configOptionsMonitor;
-    private IProcessService InstanceLockProvider { get; } = instanceLockProvider;
+    private IProcessService ProcessService { get; } = processService;
 
 
     public override Task StopAsync(CancellationToken cancellationToken)
@@ -28,7 +28,7 @@ public sealed class DuplicateInstanceDetectionService(
     protected override Task ExecuteAsync(CancellationToken stoppingToken)
     {
         LogApplicationStarted();
-        InstanceLockProvider.TerminateOtherProcesses();
+        ProcessService.TerminateOtherProcesses();
         return Task.CompletedTask;
     }
 

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace DoohPlaybackService.Communication.Mqtt;
 
@@ -68,14 +67,14 @@ public class MqttClientWrapper : IMqttClientWrapper
                       .WithTopic(topic)
                       .WithPayload(payload)
                       .Build();
-        var res = await mqttClient.PublishAsync(message);
-        logger.LogInformation("Publish result: <{ReasonCode}>.", res.ReasonCode);
+        var result = await mqttClient.PublishAsync(message);
+        logger.LogInformation("Publish result: <{ReasonCode}>.", result.ReasonCode);
 
-        if (res.ReasonCode != MqttClientPublishReasonCode.Success)
+        if (result.ReasonCode != MqttClientPublishReasonCode.Success)
         {
             logger.LogWarning(
                 "Failed to publish payload <{Payload}> to topic <{Topic}>. Publish result: <{@Result}>.", payload, topic,
-                res);
+                result);
             return false;
         }
 

@@ -35,15 +35,15 @@ public class MqttTopics : IMqttTopics
             SubscribedTopic = config.MqttTopicLiveTagSnapshots,
             CallbackMethod = mqttTopicLiveTagSnapshots
         });
-        for (var i = 1; i <= 2; i++)
+        for (var screenNr = 1; screenNr <= 2; screenNr++)
         {
-            var dooh = tools.GetDoohSplits(i);
-            foreach (var split in dooh)
+            var doohSplits = tools.GetDoohSplits(screenNr);
+            foreach (var split in doohSplits)
             {
                 AddTopicsForSplit(config, subscriptionTopics, mqttSpotWillEndSoonReceivedCallback,
                                   mqttPlannedSpotsReceivedCallback,
                                   mqttSpotEndedReceivedCallback, mqttTopicSpotToBePlayedReceivedCallback,
-                                  mqttTopicPlannedSpotsReceivedCallback, mqttTopicSpotStart, i, split);
+                                  mqttTopicPlannedSpotsReceivedCallback, mqttTopicSpotStart, screenNr, split);
             }
         }
     }
