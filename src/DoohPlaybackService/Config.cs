@@ -281,7 +281,7 @@ public class DoohPlaybackServiceConfig
     /// <summary>
     ///     The path of DOOH Playback Service's config file.
     /// </summary>
-    public static string ConfigFilePathStatic { get; set; } = Path.Combine(ConfigDirStatic, "config.ini");
+    public static string ConfigFilePathStatic { get; set; } = Path.Combine(ConfigDirStatic, ConfigFileNameStatic);
 
     /// <summary>
     /// The name of the playtimes (sqlitedb) database file.

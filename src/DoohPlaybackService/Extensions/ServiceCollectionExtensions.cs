@@ -66,7 +66,7 @@ public static class ServiceCollectionExtensions
     {
         var config = configuration.Get<Config>() ?? throw new InvalidOperationException($"Unable to load configuration of type {nameof(Config)}");
 
-        services.AddDbContext<PlaytimesDbContext>(x => x.UseSqlite(config.DoohPlaybackService.ConnectionString, o => o.MigrationsHistoryTable("__EFMigrationsHistory", null)), ServiceLifetime.Scoped);
+        services.AddDbContext<PlaytimesDbContext>(x => x.UseSqlite(config.DoohPlaybackService.ConnectionString, o => o.MigrationsHistoryTable(PlaytimesDbContext.MigrationTable, null)), ServiceLifetime.Scoped);
 
         return services;
     }
