@@ -13,7 +13,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                 return null;
             }
 
-            var udcDataV2 = new UdcData
+            var udcData = new UdcData
             {
                 SpotInstances = versionedUdcData.SpotInstances?.Abstract().ToList()
                                 ?? new List<UdcSpotInstance>(),
@@ -22,7 +22,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                 AirTimeRatio = 100
             };
 
-            return udcDataV2;
+            return udcData;
         }
 
         private static IEnumerable<UdcSpotInstance> Abstract(this List<V1.UdcSpotInstance> versionedSpotInstances)
@@ -34,7 +34,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                     continue;
                 }
 
-                var newUcdSpotInstance = new UdcSpotInstance
+                var udcSpotInstance = new UdcSpotInstance
                 {
                     SiId = spotInstance.SiId,
                     DoohPriority = spotInstance.DoohPriority,
@@ -49,7 +49,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                         CategoryGroups = x.CategoryGroups.Abstract().ToList()
                     }).ToList() ?? new List<UdcPsBlock>()
                 };
-                yield return newUcdSpotInstance;
+                yield return udcSpotInstance;
             }
         }
 

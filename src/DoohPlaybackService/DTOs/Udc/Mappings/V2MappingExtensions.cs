@@ -13,7 +13,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                 return null;
             }
 
-            var udcDataV2 = new UdcData
+            var udcData = new UdcData
             {
                 SpotInstances = versionedUdcData.SpotInstances?.Abstract().ToList()
                                 ?? new List<UdcSpotInstance>(),
@@ -28,7 +28,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                                    playerLocationId)
             };
 
-            return udcDataV2;
+            return udcData;
         }
 
         private static LocationCategoryProperties Abstract(this V2.LocationCategoryProperties locationCategoryProperties)
@@ -50,20 +50,20 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
             IEnumerable<V2.LocationCategoryProperties> locationCategoryProperties,
             int playerLocationId)
         {
-            var resultDouble =
+            var airTimeRatio =
                 (locationCategoryProperties?.FirstOrDefault(x => playerLocationId == x.LcId)?.AirTimeRatio ?? 0);
 
-            if (resultDouble < 0)
+            if (airTimeRatio < 0)
             {
-                resultDouble = 0;
+                airTimeRatio = 0;
             }
 
-            if (resultDouble > 100)
+            if (airTimeRatio > 100)
             {
-                resultDouble = 100;
+                airTimeRatio = 100;
             }
 
-            return resultDouble;
+            return airTimeRatio;
         }
 
         private static IEnumerable<UdcSpotInstance> Abstract(this List<V2.UdcSpotInstance> versionedSpotInstances)
@@ -75,7 +75,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                     continue;
                 }
 
-                var newUcdSpotInstance = new UdcSpotInstance
+                var udcSpotInstance = new UdcSpotInstance
                 {
                     SiId = spotInstance.SiId,
                     DoohPriority = spotInstance.DoohPriority,
@@ -87,7 +87,7 @@ namespace DoohPlaybackService.DTOs.Udc.Mappings
                     CategoryGroups = new List<CategoryGroup>(),
                     PsBlocks = new List<UdcPsBlock>(),
                 };
-                yield return newUcdSpotInstance;
+                yield return udcSpotInstance;
             }
         }
     }
